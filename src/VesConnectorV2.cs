@@ -25,7 +25,7 @@ namespace VesConnectorV2
     {
         private static readonly ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private static string ENCRYPTION_KEY_CONNECTOR_SQL_MODE = "BASE64_ENCRYPTION_KEY_PLACEHOLDER";
+        private static string ENCRYPTION_KEY_CONNECTOR_SQL_MODE = "3tug7hg2RrarBr1rPN99YyXRXuiJBLK4";
 
         public VesConnectorV2()
         {
@@ -123,7 +123,7 @@ namespace VesConnectorV2
                     if ((input.Length == 400) && (input[0] == 2) && (input[399] == 3))
                     {
                         string signal = Encoding.UTF8.GetString(input);
-                        signal = signal.Substring(1, input.Length - 2).Trim();
+                        signal = signal.Substring(1, signal.Length - 2).Trim();
 
                         if (signal?.StartsWith("VES|OPEN_DATABASE_SOCKET") == true)
                         {
@@ -403,12 +403,12 @@ namespace VesConnectorV2
             Array.Copy(input, initialBytes, initialBytes.Length);
 
             var firstToken = Encoding.UTF8.GetString(initialBytes);
-            firstToken = firstToken.Substring(1, initialBytes.Length - 1).Trim();
+            firstToken = firstToken.Substring(1, firstToken.Length - 1).Trim();
 
             if (firstToken.StartsWith("VES|SQL"))
             {
                 string signal = Encoding.UTF8.GetString(input);
-                signal = signal.Substring(1, input.Length - 2).Trim();
+                signal = signal.Substring(1, signal.Length - 2).Trim();
 
                 string sqlAndParams = signal
                     .Replace("VES|SQL|", "")
