@@ -93,7 +93,6 @@ namespace VesConnectorV2
             File.WriteAllText(config + ".oracle", File.ReadAllText(config).Replace("\"SQLServer\"", "\"Oracle\"").Replace(",127.0.0.1:14330", "").Replace(":9360/", ":9361/"));
             AppDomain oracle = AppDomain.CreateDomain("oracle", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config + ".oracle" });
             oracle.DoCallBack(() => AppDomain.CurrentDomain.SetData("log", StartedConnector.Start()));
-            File.WriteAllText("/tmp/dbg.txt", (string)oracle.GetData("log"));
             Assert.Contains("connection startup test: success: database returned timestamp " + DateTime.Today.ToShortDateString(), (string)oracle.GetData("log"));
             Assert.Equal(HttpStatusCode.OK, Post(Signal("VES|OPEN_DATABASE_SOCKET"), 9361).StatusCode);
         }

@@ -57,7 +57,7 @@ namespace SqlServer
                     while (true)
                     {
                         byte[] message = ReadMessage(out byte type);
-                        int start = type == 0x12 || type == 0x10 ? 0 : BitConverter.ToInt32(message, 0); // skip ALL_HEADERS
+                        int start = type == 0x01 || type == 0x03 || type == 0x0E ? BitConverter.ToInt32(message, 0) : 0; // after ALL_HEADERS
                         try
                         {
                             switch (type)
