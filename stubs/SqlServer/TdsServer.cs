@@ -173,7 +173,7 @@ namespace SqlServer
                     at += 1 + rpc[at] * 2 + 1; // name, status
                     byte type = rpc[at];
                     int maxLength = BitConverter.ToUInt16(rpc, at + 1);
-                    at += type == 0xE7 || type == 0xA7 ? 8 : 3; // type, max length, collation
+                    at += type == 0xE7 ? 8 : 3; // type, max length, the collation of NVARCHAR
 
                     MemoryStream value = new MemoryStream();
                     bool isNull;
@@ -197,7 +197,6 @@ namespace SqlServer
 
                     object parameter = isNull ? DBNull.Value
                         : type == 0xE7 ? Encoding.Unicode.GetString(value.ToArray())
-                        : type == 0xA7 ? Encoding.UTF8.GetString(value.ToArray())
                         : (object)value.ToArray();
                     parameters.Add(new KeyValuePair<string, object>(name, parameter));
                 }
