@@ -9,12 +9,14 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security;
 using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using log4net;
 using Microsoft.Azure.Relay;
 using Oracle.ManagedDataAccess.Client;
@@ -70,7 +72,7 @@ namespace VesConnectorV2
             connectionStringStartupTest(databaseHostAndPortList);
             
             relayListener = RunAsync(databaseHostAndPortList, databaseHandshakeThreshold).GetAwaiter().GetResult();
-            relayListener.OpenAsync();
+            relayListener.OpenAsync().GetAwaiter().GetResult();
 
             logger.Info("Relay listener started");
         }
@@ -103,9 +105,11 @@ namespace VesConnectorV2
             Socket socket = null;
             DbConnection dbConn = null;
             DbTransaction dbTx = null;
+            object requestLock = new object(); // the socket, connection and transaction serve one request at a time
 
             listener.RequestHandler = async (context) =>
             {
+                lock (requestLock)
                 try
                 {
                     byte[] input;
@@ -127,6 +131,7 @@ namespace VesConnectorV2
 
                         if (signal?.StartsWith("VES|OPEN_DATABASE_SOCKET") == true)
                         {
+                            socket?.Close();
                             socket = openDatabaseSocket(signal, databaseHostAndPortList, allOutputToClient).GetAwaiter().GetResult();
 
                             sendAllOutputToClient(allOutputToClient, context);
@@ -134,6 +139,7 @@ namespace VesConnectorV2
 
                         if (signal?.StartsWith("VES|OPEN_DATABASE_CONNECTION") == true)
                         {
+                            dbConn?.Close(); // rolls back a transaction still open
                             openDatabaseConnection(signal, databaseHostAndPortList, allOutputToClient, out dbConn, out dbTx);
 
                             sendAllOutputToClient(allOutputToClient, context);
@@ -533,6 +539,7 @@ namespace VesConnectorV2
                         tempFilePath += "/";
                     }
                     string rawXmlFile = tempFilePath + "raw_xml_" + Guid.NewGuid() + "_" + new DateTimeOffset(DateTime.Now).ToUnixTimeSeconds() + ".xml";
+                    using (reader1)
                     using (StreamWriter outputFile = new StreamWriter(rawXmlFile))
                     {
                         outputFile.Write("<DataSet xmlns=\"http://www.exchangenetwork.net/schema/dataset/2\">");
@@ -546,9 +553,9 @@ namespace VesConnectorV2
                                 string columnName = reader1.GetName(i - 1);
                                 object columnValue = reader1.GetValue(i - 1);
 
-                                outputFile.Write("<" + columnName + ">");
-                                outputFile.Write(columnValue == null ? "" : columnValue);
-                                outputFile.Write("</" + columnName + ">");
+                                outputFile.Write("<" + XmlConvert.EncodeLocalName(columnName) + ">");
+                                outputFile.Write(columnValue == null ? "" : SecurityElement.Escape(columnValue.ToString()));
+                                outputFile.Write("</" + XmlConvert.EncodeLocalName(columnName) + ">");
                             }
 
                             outputFile.Write("</record>");
@@ -566,12 +573,18 @@ namespace VesConnectorV2
                     context.Response.StatusDescription = "OK";
 
                     logger.Debug("writing output to client: " + inputStream.Length);
-                    inputStream.CopyTo(context.Response.OutputStream);
+                    try
+                    {
+                        inputStream.CopyTo(context.Response.OutputStream);
 
-                    context.Response.Close();
-                    inputStream.Close();
+                        context.Response.Close();
+                    }
+                    finally
+                    {
+                        inputStream.Close();
 
-                    File.Delete(rawXmlFile);
+                        File.Delete(rawXmlFile);
+                    }
                 }
                 else // update or delete
                 {

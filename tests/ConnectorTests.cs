@@ -95,6 +95,10 @@ namespace VesConnectorV2
             oracle.DoCallBack(() => AppDomain.CurrentDomain.SetData("log", StartedConnector.Start()));
             Assert.Contains("connection startup test: success: database returned timestamp " + DateTime.Today.ToShortDateString(), (string)oracle.GetData("log"));
             Assert.Equal(HttpStatusCode.OK, Post(Signal("VES|OPEN_DATABASE_SOCKET"), 9361).StatusCode);
+
+            // a connector whose endpoint cannot be opened, as this one already listens there, does not start
+            AppDomain taken = AppDomain.CreateDomain("taken", null, AppDomain.CurrentDomain.SetupInformation);
+            Assert.ThrowsAny<Exception>(() => taken.DoCallBack(() => StartedConnector.Start()));
         }
 
         [Fact]
@@ -124,6 +128,8 @@ namespace VesConnectorV2
             Assert.Equal("<UpdateCount>1</UpdateCount>", Answer(Sql("insert into " + table + " values (?, ?, ?, ?)|1|José Müller|null|BASE64BINARY`AQID")));
             Assert.Equal("<DataSet xmlns=\"http://www.exchangenetwork.net/schema/dataset/2\"><record><id>1</id><name>José Müller</name><note></note><size>3</size></record></DataSet>",
                 Answer(Sql("select id, name, note, octet_length(data) as size from " + table)));
+            Assert.Equal("<DataSet xmlns=\"http://www.exchangenetwork.net/schema/dataset/2\"><record><full_x0020_name>a &lt; b &amp; c</full_x0020_name></record></DataSet>",
+                Answer(Sql("select 'a < b & c' as \"full name\"")));
             Assert.Equal("committed database transaction", Answer(Signal("VES|COMMIT_DATABASE_TRANSACTION")));
             Assert.Equal("<UpdateCount>1</UpdateCount>", Answer(Sql("insert into " + table + " values (?, ?, null, null)|2|rolled back")));
 

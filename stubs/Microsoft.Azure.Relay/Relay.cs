@@ -33,23 +33,25 @@ namespace Microsoft.Azure.Relay
             httpListener.Prefixes.Add("http://" + address.Host + ":" + address.Port + address.AbsolutePath.TrimEnd('/') + "/");
         }
 
+        // opens in the background, as the relay client does: a failure comes back in the task
         public Task OpenAsync()
         {
-            Connecting?.Invoke(this, EventArgs.Empty);
-            httpListener.Start();
-            Online?.Invoke(this, EventArgs.Empty);
-
-            // a background thread, so that the listening does not keep the process alive once the service stops
-            new Thread(() =>
+            return Task.Run(() =>
             {
-                while (httpListener.IsListening)
-                {
-                    RequestHandler(new RelayedHttpListenerContext(httpListener.GetContext()));
-                }
-                Offline?.Invoke(this, EventArgs.Empty);
-            }) { IsBackground = true }.Start();
+                Connecting?.Invoke(this, EventArgs.Empty);
+                httpListener.Start();
+                Online?.Invoke(this, EventArgs.Empty);
 
-            return Task.CompletedTask;
+                // a background thread, so that the listening does not keep the process alive once the service stops
+                new Thread(() =>
+                {
+                    while (httpListener.IsListening)
+                    {
+                        RequestHandler(new RelayedHttpListenerContext(httpListener.GetContext()));
+                    }
+                    Offline?.Invoke(this, EventArgs.Empty);
+                }) { IsBackground = true }.Start();
+            });
         }
     }
 
