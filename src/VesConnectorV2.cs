@@ -550,12 +550,12 @@ namespace VesConnectorV2
 
                             for (int i = 1; i <= fieldCount; i++)
                             {
-                                string columnName = reader1.GetName(i - 1);
+                                string columnName = XmlConvert.EncodeLocalName(reader1.GetName(i - 1));
                                 object columnValue = reader1.GetValue(i - 1);
 
-                                outputFile.Write("<" + XmlConvert.EncodeLocalName(columnName) + ">");
+                                outputFile.Write("<" + columnName + ">");
                                 outputFile.Write(columnValue == null ? "" : SecurityElement.Escape(columnValue.ToString()));
-                                outputFile.Write("</" + XmlConvert.EncodeLocalName(columnName) + ">");
+                                outputFile.Write("</" + columnName + ">");
                             }
 
                             outputFile.Write("</record>");
