@@ -15,7 +15,7 @@ namespace VesConnectorV2
 
             if (string.Equals("true", developerMachine, StringComparison.OrdinalIgnoreCase))
             {
-                VesConnectorV2 javaService = new VesConnectorV2();
+                new VesConnectorV2();
 
                 while (true) { }
             }
