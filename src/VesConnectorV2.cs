@@ -257,8 +257,8 @@ namespace VesConnectorV2
         {
             socket.Send(input);
 
-            bool keepReading = false;
-            while (!keepReading)
+            bool finishedReading = false;
+            while (!finishedReading)
             {
                 byte[] output = new byte[1048576]; // buffer size = whole MB
                 int bytesRead1 = socket.Receive(output);
@@ -271,8 +271,8 @@ namespace VesConnectorV2
 
                 allOutputToClient.Add(copy);
 
-                keepReading = socket.Available == 0;
-                logger.Debug("finished receiving bytes from database? " + keepReading);
+                finishedReading = socket.Available == 0;
+                logger.Debug("finished receiving bytes from database? " + finishedReading);
 
                 if (databaseHandshakeThreshold > 0)
                 {
@@ -280,8 +280,8 @@ namespace VesConnectorV2
 
                     Thread.Sleep(databaseHandshakeThreshold);
 
-                    keepReading = socket.Available == 0;
-                    logger.Debug("finished receiving bytes from database? " + keepReading);
+                    finishedReading = socket.Available == 0;
+                    logger.Debug("finished receiving bytes from database? " + finishedReading);
                 }
             }
 
