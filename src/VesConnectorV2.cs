@@ -461,10 +461,8 @@ namespace VesConnectorV2
                 dbCmd.CommandText = sql;
 
                 // set all params
-                counter1 = 1;
                 for (int i = 1; i < tokens.Length; i++)
                 {
-                    counter1 = i;
                     string param = tokens[i];
                     bool nullValue = string.Equals("null", param);
 
@@ -473,24 +471,24 @@ namespace VesConnectorV2
                         if (param?.StartsWith("BASE64BINARY`") == true)
                         {
                             byte[] fileData = Convert.FromBase64String(param.Replace("BASE64BINARY`", ""));
-                            SqlParameter p1 = new SqlParameter("p" + counter1, SqlDbType.Binary);
+                            SqlParameter p1 = new SqlParameter("p" + i, SqlDbType.Binary);
                             p1.Value = fileData;
                             dbCmd.Parameters.Add(p1);
 
-                            logger.Debug("SQL param " + counter1 + " - (binary file) size " + fileData.Length + " bytes");
+                            logger.Debug("SQL param " + i + " - (binary file) size " + fileData.Length + " bytes");
                         }
                         else
                         {
                             if (!nullValue)
                             {
-                                dbCmd.Parameters.Add(new SqlParameter("p" + counter1, param));
+                                dbCmd.Parameters.Add(new SqlParameter("p" + i, param));
                             }
                             else
                             {
-                                dbCmd.Parameters.Add(new SqlParameter("p" + counter1, DBNull.Value));
+                                dbCmd.Parameters.Add(new SqlParameter("p" + i, DBNull.Value));
                             }
 
-                            logger.Debug("SQL param " + counter1 + " - " + param);
+                            logger.Debug("SQL param " + i + " - " + param);
                         }
                     }
                     else if ("OracleConnection".Equals(dbConn.GetType().Name))
@@ -498,24 +496,24 @@ namespace VesConnectorV2
                         if (param?.StartsWith("BASE64BINARY`") == true)
                         {
                             byte[] fileData = Convert.FromBase64String(param.Replace("BASE64BINARY`", ""));
-                            Oracle.ManagedDataAccess.Client.OracleParameter p1 = new Oracle.ManagedDataAccess.Client.OracleParameter("p" + counter1, Oracle.ManagedDataAccess.Client.OracleDbType.Blob);
+                            Oracle.ManagedDataAccess.Client.OracleParameter p1 = new Oracle.ManagedDataAccess.Client.OracleParameter("p" + i, Oracle.ManagedDataAccess.Client.OracleDbType.Blob);
                             p1.Value = fileData;
                             dbCmd.Parameters.Add(p1);
 
-                            logger.Debug("SQL param " + counter1 + " - (binary file) size " + fileData.Length + " bytes");
+                            logger.Debug("SQL param " + i + " - (binary file) size " + fileData.Length + " bytes");
                         }
                         else
                         {
                             if (!nullValue)
                             {
-                                dbCmd.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("p" + counter1, param));
+                                dbCmd.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("p" + i, param));
                             }
                             else
                             {
-                                dbCmd.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("p" + counter1, DBNull.Value));
+                                dbCmd.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("p" + i, DBNull.Value));
                             }
 
-                            logger.Debug("SQL param " + counter1 + " - " + param);
+                            logger.Debug("SQL param " + i + " - " + param);
                         }
                     }
                 }
